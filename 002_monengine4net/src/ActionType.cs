@@ -1,0 +1,8 @@
+namespace monengine4net
+{
+    public enum ActionType
+	{
+		DEBIT = 0,
+		CREDIT = 1,
+	}
+}

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using MySql.Data.MySqlClient;
+using monengine4net;
+using monengine4net.Provider;
 
 namespace Accountability4net.MySQLDbProvider
 {

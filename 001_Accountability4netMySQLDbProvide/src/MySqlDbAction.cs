@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using MySql.Data.MySqlClient;
+using monengine4net;
+using monengine4net.Provider;
 
 namespace Accountability4net.MySQLDbProvider
 {

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using MySql.Data.MySqlClient;
+using monengine4net;
+using monengine4net.Provider;
 using Accountability4net.MySQLDbProvider.Properties;
 using System.Collections.Specialized;
 

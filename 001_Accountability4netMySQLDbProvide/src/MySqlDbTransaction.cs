@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using MySql.Data.MySqlClient;
+using monengine4net;
+using monengine4net.Provider;
 
 namespace Accountability4net.MySQLDbProvider
 {
@@ -186,7 +188,7 @@ namespace Accountability4net.MySQLDbProvider
         {
             List<ITransaction> transactions = new List<ITransaction>();
 
-            const string sql = "SELECT * FROM `Transaction` WHERE `Commited` = 1";
+            const string sql = "SELECT * FROM `transaction` WHERE `Commited` = 1";
             using (MySqlCommand command = new MySqlCommand(sql, provider.Connection))
             {
                 using (MySqlDataReader reader = command.ExecuteReader())
@@ -237,7 +239,7 @@ namespace Accountability4net.MySQLDbProvider
         public static IList<ITransaction> Retrieve(MySQLDbProvider provider, IAccount account)
         {
             const string sql = @"
-SELECT t.* FROM `Transaction` t, `account`, `action` 
+SELECT t.* FROM `transaction` t, `account`, `action` 
             WHERE `Commited` = 1 AND `action`.`transaction_id` = t.Id AND `action`.`account_id` = `account`.`Number` 
                   AND `account`.`Number` = @account";
 
@@ -269,7 +271,7 @@ SELECT t.* FROM `Transaction` t, `account`, `action`
         public static IList<ITransaction> Retrieve(MySQLDbProvider provider, IAccount account, DateTimeOffset? after)
         {
             const string sql = @"
-SELECT t.* FROM `Transaction` t, `account`, `action` 
+SELECT t.* FROM `transaction` t, `account`, `action` 
             WHERE `Commited` = 1 AND `action`.`transaction_id` = t.Id AND `action`.`account_id` = `account`.`Number` 
                   AND `account`.`Number` = @account";
 
@@ -303,7 +305,7 @@ SELECT t.* FROM `Transaction` t, `account`, `action`
         public static IList<ITransaction> Retrieve(MySQLDbProvider provider, IAccount account, DateTimeOffset? after, DateTimeOffset? before)
         {
             const string sql = @"
-SELECT t.* FROM `Transaction` t, `account`, `action` 
+SELECT t.* FROM `transaction` t, `account`, `action` 
             WHERE `Commited` = 1 AND `action`.`transaction_id` = t.Id AND `action`.`account_id` = `account`.`Number` 
                   AND `account`.`Number` = @account";
 

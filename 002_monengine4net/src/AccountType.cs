@@ -2,9 +2,14 @@ namespace monengine4net
 {
     public enum AccountType
 	{
-		ASSET = 0,
-		LIABILITY = 1,
-		INCOME = 2,
-		EXPENSE = 3,
+		Asset = 0,
+		Liability = 1,
+		Income = 2,
+		Expense = 3,
+		Equity = 4,
+		Revenue = 5,
+		Bank = 6,
+		Debit = 7,
+		Credit = 8,
 	}
 }

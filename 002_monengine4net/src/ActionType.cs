@@ -2,7 +2,7 @@ namespace monengine4net
 {
     public enum ActionType
 	{
-		DEBIT = 0,
-		CREDIT = 1,
+		Debit = 0,
+		Credit = 1,
 	}
 }

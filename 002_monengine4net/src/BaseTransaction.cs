@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 
 namespace monengine4net
 {
@@ -35,7 +36,7 @@ namespace monengine4net
       decimal creditSum = 0;
       foreach (IAction action in this)
       {
-         if (action.Type == ActionType.DEBIT)
+         if (action.Type == ActionType.Debit)
          {
             debitSum += action.Amount;
          }
@@ -50,7 +51,7 @@ namespace monengine4net
       }
    }
 
-   public new void Add(IAction action)
+   public new virtual void Add(IAction action)
    {
       if (IsCommitted)
          throw new Exception("IsCommited");
@@ -60,6 +61,14 @@ namespace monengine4net
    public virtual void Commit()
    {
       VerifyBalance();
+   }
+
+   public event PropertyChangedEventHandler PropertyChanged;
+
+   protected void OnPropertyChanged(String propertyName)
+   {
+      if (PropertyChanged != null)
+         PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
    }
 }
 }

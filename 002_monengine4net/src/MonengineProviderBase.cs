@@ -4,7 +4,7 @@ using System.Configuration.Provider;
 
 namespace monengine4net
 {
-    public abstract class MonengineProviderBase : ProviderBase
+    public abstract class MonengineProviderBase : ProviderBase, IDisposable
 {
    public abstract IAccount CreateAccount(int number, AccountType type);
    public abstract IAccount GetAccount(int number);
@@ -23,5 +23,9 @@ namespace monengine4net
    public abstract IList<ITransaction> GetTransactions(IAccount account);
    public abstract IList<ITransaction> GetTransactions(IAccount account, DateTimeOffset? after);
    public abstract IList<ITransaction> GetTransactions(IAccount account, DateTimeOffset? after, DateTimeOffset? before);
+
+   public virtual void Dispose()
+   {
+   }
 }
 }

@@ -6,8 +6,8 @@ namespace monengine4net.Provider
 {
     public class MemoryMonengineProvider : MonengineProviderBase
     {
-        private Dictionary<Int32, IAccount> accounts_; 
-        private List<ITransaction> transactions_;
+        protected Dictionary<Int32, IAccount> accounts_; 
+        protected List<ITransaction> transactions_;
 
         public MemoryMonengineProvider()
         {

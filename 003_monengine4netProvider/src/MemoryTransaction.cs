@@ -22,10 +22,10 @@ namespace monengine4net.Provider
             {
                 switch (action.Type)
                 {
-                    case (ActionType.CREDIT):
+                    case (ActionType.Credit):
                         action.Account.Credit(action.Amount, this);
                         break;
-                    case (ActionType.DEBIT):
+                    case (ActionType.Debit):
                         action.Account.Debit(action.Amount, this);
                         break;
                     default:

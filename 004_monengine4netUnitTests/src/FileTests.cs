@@ -29,7 +29,6 @@ namespace monengine4net.UnitTests
 		[SetUp]
 		public void SetUp()
 		{
-			System.Diagnostics.Debugger.Launch();
 			Provider = null;
 			string path = new Uri( Assembly.GetExecutingAssembly().CodeBase ).LocalPath;
 			string assemblyPath = Path.GetDirectoryName( path );
@@ -51,7 +50,7 @@ namespace monengine4net.UnitTests
 		public void Validate_XMLFile_Format()
 		{
 			XmlDocument doc = new XmlDocument();
-			string path = Path.GetDirectoryName( typeof( FileMonengineProvider.FileMonengineProvider ).Assembly.CodeBase );
+			string path = Path.GetDirectoryName( new Uri( typeof( FileMonengineProvider.FileMonengineProvider ).Assembly.CodeBase ).LocalPath );
 			doc.Load( Path.Combine( path, "monengine4net.xml" ) );
 			doc.Schemas.Add( null, Path.Combine( path, "monengine4net.xsd" ) );
 			doc.Validate( HandleValidationEvent );

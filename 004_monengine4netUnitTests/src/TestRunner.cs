@@ -8,7 +8,7 @@ namespace monengine4net.UnitTests
 		[STAThread]
 		public static void Main(string[] args)
 		{
-			NUnit.Gui.AppEntry.Main(new string[]{ Assembly.GetExecutingAssembly().Location, "/run"});
+			NUnit.Gui.AppEntry.Main(new string[]{ Assembly.GetExecutingAssembly().Location, "-run"});
 		}
 	}
 }

@@ -1,0 +1,44 @@
+using System;
+using System.Collections.Generic;
+using monengine4net;
+using monengine4net.Provider;
+
+namespace monengine4net.FileMonengineProvider
+{
+    /// <summary>
+    /// A memory transaction that has its provider write the file when it is committed
+    /// </summary>
+    public class FileTransaction : MemoryTransaction
+    {
+        private FileMonengineProvider provider_;
+        private Boolean isRead_;
+
+        public FileTransaction(FileMonengineProvider provider, DateTimeOffset timestamp)
+            : base(timestamp)
+        {
+            provider_ = provider;
+            ID = Guid.NewGuid();
+        }
+
+        /// <summary>
+        /// A transaction read back from the file, committed already
+        /// </summary>
+        public FileTransaction(FileMonengineProvider provider, DateTimeOffset timestamp, IEnumerable<IAction> actions)
+            : this(provider, timestamp)
+        {
+            AddRange(actions);
+            isRead_ = true;
+        }
+
+        public override void Commit()
+        {
+            base.Commit();
+            provider_.Save();
+        }
+
+        public override Boolean IsCommitted
+        {
+            get { return isRead_ || base.IsCommitted; }
+        }
+    }
+}

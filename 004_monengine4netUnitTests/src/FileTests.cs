@@ -152,6 +152,28 @@ namespace monengine4net.UnitTests
 		}
 
 		[Test]
+		public void FileProvider_New_Provider_Reads_Back_The_File()
+		{
+			IAccount bank = Provider.CreateAccount( 11, AccountType.Bank );
+			IAccount sales = Provider.CreateAccount( 12, AccountType.Revenue );
+			sales.Name = "Sales";
+			ITransaction transaction = Provider.CreateTransaction( DateTimeOffset.Now );
+			transaction.Add( Provider.CreateAction( ActionType.Debit, bank, 20.95M ) );
+			transaction.Add( Provider.CreateAction( ActionType.Credit, sales, 20.95M ) );
+			transaction.Commit();
+
+			MonengineProviderBase second = MonengineManager.GetProvider( "FileMonengineProvider" );
+			Assert.AreEqual( 20.95M, second.GetAccount( 11 ).Balance );
+			Assert.AreEqual( "Sales", second.GetAccount( 12 ).Name );
+			Assert.AreEqual( 3, second.GetTransactions().Count );
+			IList<ITransaction> transactions = second.GetTransactions( second.GetAccount( 12 ) );
+			Assert.AreEqual( 1, transactions.Count );
+			Assert.AreEqual( transaction.ID, transactions[0].ID );
+			Assert.AreEqual( transaction.Timestamp.UtcTicks, transactions[0].Timestamp.UtcTicks );
+			Assert.AreEqual( 2, transactions[0].Count );
+		}
+
+		[Test]
 		public void FileProvider_GetTransactions_All()
 		{
 			IAccount debitorAccount = Provider.CreateAccount( 11, AccountType.Expense );

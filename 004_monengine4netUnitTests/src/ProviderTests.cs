@@ -104,6 +104,18 @@ namespace monengine4net.UnitTests
 		}
 
 		[Test]
+		public void Providers_Account_Refuses_Negative_Amount_And_Balance()
+		{
+			ExecuteTest(provider => {
+				IAccount expense = provider.CreateAccount(11, AccountType.Expense);
+				expense.Debit(10m, null);
+				Assert.Throws<ArgumentOutOfRangeException>(() => expense.Debit(-1m, null));
+				Assert.Throws<ArgumentOutOfRangeException>(() => expense.Credit(10.01m, null));
+				Assert.AreEqual(10m, expense.Balance);
+			});
+		}
+
+		[Test]
 		public void Providers_Get_Existing_Account()
 		{
 			ExecuteTest(provider => {

@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Builds every part, starts a throwaway MariaDB on 127.0.0.1 for the MySQL provider's tests,
 # runs all the NUnit tests and stops MariaDB again. Exits non-zero when a test fails or errs.
+# './check.sh gui' runs them in the NUnit GUI instead, through TestRunner.
 set -u
 cd "$(dirname "$0")"
 dotnet build monengine4net.slnx || exit 1
@@ -17,4 +18,8 @@ done
 kill -0 $pid || { cat $d/log; exit 1; }
 
 cd 004_monengine4netUnitTests/bin/Debug/net48
-nunit-console monengine4net.UnitTests.exe -nologo
+if [ "${1:-}" = gui ]; then
+  mono monengine4net.UnitTests.exe
+else
+  nunit-console monengine4net.UnitTests.exe -nologo
+fi

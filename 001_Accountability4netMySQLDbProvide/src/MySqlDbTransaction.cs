@@ -197,12 +197,22 @@ namespace Accountability4net.MySQLDbProvider
                     {
                         MySQLDbTransaction transaction = new MySQLDbTransaction(provider);
                         transaction.ID = new Guid(reader.GetString("Id"));
+                        transaction.Timestamp = new DateTimeOffset(reader.GetInt64("Timestamp"), TimeSpan.Zero);
+                        transaction.Description = provider.GetString(reader, "Description");
                         transaction.WirePropertyChanged();
                         transactions.Add(transaction);
                     }
 
                     reader.Close();
                 }
+            }
+
+            IList<IAccount> accounts = provider.GetAccounts();
+            foreach (MySQLDbTransaction transaction in transactions)
+            {
+                foreach (IAccount account in accounts)
+                    transaction.AddRange(MySQLDbAction.Retrieve(provider, account, transaction));
+                transaction.isCommited_ = true;
             }
 
             return transactions;
@@ -222,6 +232,8 @@ namespace Accountability4net.MySQLDbProvider
             if (!(action is MySQLDbAction))
                 throw new ArgumentException("Parameter must be of type MySQLAdoDbAction", "action");
 
+            base.Add(action);
+
             // update action to belong to this transaction
             const string sql1 = "UPDATE `action` SET `transaction_id` = @transaction_id WHERE `id` = @action_id";
             using (MySqlCommand command = new MySqlCommand(sql1, provider_.Connection))
@@ -232,14 +244,12 @@ namespace Accountability4net.MySQLDbProvider
                 command.Parameters.Add(actionIdParameter);
                 command.ExecuteNonQuery();
             }
-
-            base.Add(action);
         }
 
         public static IList<ITransaction> Retrieve(MySQLDbProvider provider, IAccount account)
         {
             const string sql = @"
-SELECT t.* FROM `transaction` t, `account`, `action` 
+SELECT DISTINCT t.* FROM `transaction` t, `account`, `action` 
             WHERE `Commited` = 1 AND `action`.`transaction_id` = t.Id AND `action`.`account_id` = `account`.`Number` 
                   AND `account`.`Number` = @account";
 
@@ -260,6 +270,7 @@ SELECT t.* FROM `transaction` t, `account`, `action`
                        { 
                          t.Add(a);
                        });
+                     t.isCommited_ = true;
 
                      result.Add(t);
                   });
@@ -271,7 +282,7 @@ SELECT t.* FROM `transaction` t, `account`, `action`
         public static IList<ITransaction> Retrieve(MySQLDbProvider provider, IAccount account, DateTimeOffset? after)
         {
             const string sql = @"
-SELECT t.* FROM `transaction` t, `account`, `action` 
+SELECT DISTINCT t.* FROM `transaction` t, `account`, `action` 
             WHERE `Commited` = 1 AND `action`.`transaction_id` = t.Id AND `action`.`account_id` = `account`.`Number` 
                   AND `account`.`Number` = @account";
 
@@ -294,6 +305,7 @@ SELECT t.* FROM `transaction` t, `account`, `action`
                        { 
                          t.Add(a);
                        });
+                     t.isCommited_ = true;
 
                      result.Add(t);
                   });
@@ -305,7 +317,7 @@ SELECT t.* FROM `transaction` t, `account`, `action`
         public static IList<ITransaction> Retrieve(MySQLDbProvider provider, IAccount account, DateTimeOffset? after, DateTimeOffset? before)
         {
             const string sql = @"
-SELECT t.* FROM `transaction` t, `account`, `action` 
+SELECT DISTINCT t.* FROM `transaction` t, `account`, `action` 
             WHERE `Commited` = 1 AND `action`.`transaction_id` = t.Id AND `action`.`account_id` = `account`.`Number` 
                   AND `account`.`Number` = @account";
 
@@ -329,6 +341,7 @@ SELECT t.* FROM `transaction` t, `account`, `action`
                        { 
                          t.Add(a);
                        });
+                     t.isCommited_ = true;
 
                      result.Add(t);
                   });
@@ -367,6 +380,7 @@ SELECT t.* FROM `transaction` t, `account`, `action`
                 {
                     MySQLDbTransaction transaction = new MySQLDbTransaction(provider);
                     transaction.ID = new Guid(reader.GetString("Id"));
+                    transaction.Timestamp = new DateTimeOffset(reader.GetInt64("Timestamp"), TimeSpan.Zero);
                     transaction.Description = reader.GetValue(reader.GetOrdinal("Description")) as string;
                     transaction.WirePropertyChanged();
 

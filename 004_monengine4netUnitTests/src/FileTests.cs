@@ -70,7 +70,7 @@ namespace monengine4net.UnitTests
 				Provider.CreateAccount( 1, AccountType.Expense );
 				Assert.Fail( "Expected Exception" );
 			}
-			catch
+			catch( ArgumentException )
 			{
 			}
 		}
@@ -161,6 +161,7 @@ namespace monengine4net.UnitTests
 			transaction.Add( Provider.CreateAction( ActionType.Debit, bank, 20.95M ) );
 			transaction.Add( Provider.CreateAction( ActionType.Credit, sales, 20.95M ) );
 			transaction.Commit();
+			transaction.Description = "Paid";
 
 			MonengineProviderBase second = MonengineManager.GetProvider( "FileMonengineProvider" );
 			Assert.AreEqual( 20.95M, second.GetAccount( 11 ).Balance );
@@ -171,6 +172,7 @@ namespace monengine4net.UnitTests
 			Assert.AreEqual( transaction.ID, transactions[0].ID );
 			Assert.AreEqual( transaction.Timestamp.UtcTicks, transactions[0].Timestamp.UtcTicks );
 			Assert.AreEqual( 2, transactions[0].Count );
+			Assert.AreEqual( "Paid", transactions[0].Description );
 		}
 
 		[Test]

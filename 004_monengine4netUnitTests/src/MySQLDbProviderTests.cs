@@ -53,20 +53,31 @@ namespace monengine4net.UnitTests
 			bank.Name = "Bank";
 			DateTimeOffset now = DateTimeOffset.Now;
 			ITransaction trans = provider_.CreateTransaction( now );
-			trans.Add( provider_.CreateAction( ActionType.Debit, bank, 20.95m ) );
+			trans.Description = "Sale";
+			trans.Add( provider_.CreateAction( ActionType.Debit, bank, 20m ) );
+			trans.Add( provider_.CreateAction( ActionType.Debit, bank, 0.95m ) );
 			trans.Add( provider_.CreateAction( ActionType.Credit, sales, 20.95m ) );
 			trans.Commit();
+			Assert.Throws<Exception>( () => trans.Add( provider_.CreateAction( ActionType.Debit, bank, 1m ) ) );
 
-			using( MySQLDbProvider second = Open( false ) ) {
+			using( MySQLDbProvider second = Open( true ) ) {
 				IAccount read = second.GetAccount( 1 );
 				Assert.AreEqual( 20.95m, read.Balance );
 				Assert.AreEqual( "Bank", read.Name );
 				Assert.AreEqual( 20.95m, second.GetAccount( 2 ).Balance );
 				Assert.AreEqual( 1, second.GetAccounts( 2, 5 ).Count );
 				Assert.AreEqual( 1, second.GetTransactions().Count );
+				ITransaction all = second.GetTransactions()[0];
+				Assert.IsTrue( all.IsCommitted );
+				Assert.AreEqual( now.UtcTicks, all.Timestamp.UtcTicks );
+				Assert.AreEqual( "Sale", all.Description );
+				Assert.AreEqual( 3, all.Count );
 				IList<ITransaction> found = second.GetTransactions( read, now.AddMilliseconds( -1 ), now );
 				Assert.AreEqual( 1, found.Count );
-				Assert.AreEqual( 20.95m, found[0][0].Amount );
+				Assert.AreEqual( 2, found[0].Count );
+				Assert.AreEqual( 20m, found[0][0].Amount );
+				Assert.IsTrue( found[0].IsCommitted );
+				Assert.AreEqual( now.UtcTicks, found[0].Timestamp.UtcTicks );
 				Assert.AreEqual( 0, second.GetTransactions( read, now, null ).Count );
 			}
 		}

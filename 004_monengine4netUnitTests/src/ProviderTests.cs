@@ -333,7 +333,7 @@ namespace monengine4net.UnitTests
 					trans.Add(provider.CreateAction(ActionType.Credit, creditAccount2, 20.95m));
 					Assert.Fail("Expected exception because the action was added after the transaction was commited");
 				}
-				catch (Exception ex)
+				catch (Exception ex) when (!(ex is AssertionException))
 				{
 				}
 			});

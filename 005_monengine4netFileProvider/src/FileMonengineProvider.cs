@@ -43,9 +43,8 @@ namespace monengine4net.FileMonengineProvider
                     ActionType type = (ActionType)Enum.Parse(typeof(ActionType), (String)action.Attribute("type"));
                     actions.Add(new BaseAction(type, accounts_[(Int32)action.Attribute("account")], (decimal)action.Attribute("amount")));
                 }
-                ITransaction transaction = new FileTransaction(this, (DateTimeOffset)element.Attribute("timestamp"), actions);
+                ITransaction transaction = new FileTransaction(this, (DateTimeOffset)element.Attribute("timestamp"), actions, (String)element.Attribute("description"));
                 transaction.ID = (Guid)element.Attribute("id");
-                transaction.Description = (String)element.Attribute("description");
                 transactions_.Add(transaction);
             }
         }

@@ -23,10 +23,11 @@ namespace monengine4net.FileMonengineProvider
         /// <summary>
         /// A transaction read back from the file, committed already
         /// </summary>
-        public FileTransaction(FileMonengineProvider provider, DateTimeOffset timestamp, IEnumerable<IAction> actions)
+        public FileTransaction(FileMonengineProvider provider, DateTimeOffset timestamp, IEnumerable<IAction> actions, String description)
             : this(provider, timestamp)
         {
             AddRange(actions);
+            Description = description;
             isRead_ = true;
         }
 
@@ -34,6 +35,20 @@ namespace monengine4net.FileMonengineProvider
         {
             base.Commit();
             provider_.Save();
+        }
+
+        /// <summary>
+        /// Has the provider write the file when the description of a committed transaction changes
+        /// </summary>
+        public override String Description
+        {
+            get { return base.Description; }
+            set
+            {
+                base.Description = value;
+                if (IsCommitted)
+                    provider_.Save();
+            }
         }
 
         public override Boolean IsCommitted

@@ -127,34 +127,11 @@ namespace Accountability4net.MySQLDbProvider
         private void ParseConnectionString(string connectionString, out string server,
             out string database, out string user, out string password)
         {
-            server = null;
-            database = null;
-            user = null;
-            password = null;
-
-            var splitOnSemiColon = connectionString.Split(';');
-            foreach (var s in splitOnSemiColon)
-            {
-                var splitOnEquals = s.Split('=');
-
-                if (splitOnEquals.Length >= 2)
-                {
-                    var key = splitOnEquals[0];
-                    var val = splitOnEquals[1];
-
-                    if (key.Equals("server", StringComparison.OrdinalIgnoreCase))
-                        server = val;
-
-                    if (key.Equals("database", StringComparison.OrdinalIgnoreCase))
-                        database = val;
-
-                    if (key.Equals("user", StringComparison.OrdinalIgnoreCase))
-                        user = val;
-
-                    if (key.Equals("password", StringComparison.OrdinalIgnoreCase))
-                        password = val;
-                }
-            }
+            var builder = new MySqlConnectionStringBuilder(connectionString);
+            server = builder.Server;
+            database = builder.Database;
+            user = builder.UserID;
+            password = builder.Password;
         }
 
         internal MySqlConnection Connection

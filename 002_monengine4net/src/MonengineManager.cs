@@ -33,9 +33,9 @@ namespace monengine4net
 {
         ProviderSettingsCollection providers = ProviderConfig.GetProviderConfig().Providers;
         ProviderSettings ps = providers[name];
-        provider_ = (MonengineProviderBase)Activator.CreateInstance(Type.GetType(ps.Type));
-        provider_.Initialize(ps.Name, ps.Parameters);
-        return provider_;
+        MonengineProviderBase provider = (MonengineProviderBase)Activator.CreateInstance(Type.GetType(ps.Type));
+        provider.Initialize(ps.Name, ps.Parameters);
+        return provider;
 }
 
 

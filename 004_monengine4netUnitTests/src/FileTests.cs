@@ -163,7 +163,9 @@ namespace monengine4net.UnitTests
 			transaction.Commit();
 			transaction.Description = "Paid";
 
+			MonengineProviderBase first = MonengineManager.Provider;
 			MonengineProviderBase second = MonengineManager.GetProvider( "FileMonengineProvider" );
+			Assert.AreSame( first, MonengineManager.Provider );
 			Assert.AreEqual( 20.95M, second.GetAccount( 11 ).Balance );
 			Assert.AreEqual( "Sales", second.GetAccount( 12 ).Name );
 			Assert.AreEqual( 3, second.GetTransactions().Count );

@@ -19,7 +19,7 @@ namespace monengine4net.UnitTests
 		private MySQLDbProvider Open( bool install )
 		{
 			NameValueCollection settings = new NameValueCollection();
-			settings["ConnectionString"] = "server=127.0.0.1;database=accountability;user=monengine;password=monengine4net";
+			settings["ConnectionString"] = "server=127.0.0.1;database=accountability;User Id=monengine;password=monengine=4net";
 			if( install ) {
 				settings["Install"] = "true";
 				settings["InstallConnectionString"] = Root;

@@ -81,6 +81,15 @@ namespace monengine4net.UnitTests
 
 				Assert.AreEqual(20.95m, creditAccount3.Balance);
 				Assert.AreEqual(121.20m, bankAccount1.Balance);
+
+				IAccount loan = provider.CreateAccount(15, AccountType.Liability);
+				loan.Credit(21.20m, null);
+				trans = provider.CreateTransaction(DateTimeOffset.Now);
+				trans.Add(provider.CreateAction(ActionType.Debit, loan, 21.20m));
+				trans.Add(provider.CreateAction(ActionType.Credit, bankAccount1, 21.20m));
+				trans.Commit();
+				Assert.AreEqual(100m, bankAccount1.Balance);
+				Assert.AreEqual(0m, loan.Balance);
 			});
 		}
 

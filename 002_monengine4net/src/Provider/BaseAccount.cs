@@ -76,28 +76,31 @@ namespace monengine4net.Provider
             }
         }
 
-        /**Revenue and Equity accounts are lowered by a debit, every other account is raised. Returns the new balance.*/
+        /**Revenue, Income, Equity and Liability accounts are lowered by a debit, every other account is raised. Returns the new balance.*/
         public decimal Debit(decimal amount, ITransaction transaction)
         {
             VerifyIsPositive(amount);
             switch (Type)
             {
                 case AccountType.Revenue:
+                case AccountType.Income:
                 case AccountType.Equity:
+                case AccountType.Liability:
                     return Modify(-amount);
                 default:
                     return Modify(amount);
             }
         }
 
-        /**Expense and Liability accounts are lowered by a credit, every other account is raised. Returns the new balance.*/
+        /**Asset, Bank and Expense accounts are lowered by a credit, every other account is raised. Returns the new balance.*/
         public decimal Credit(decimal amount, ITransaction transaction)
         {
             VerifyIsPositive(amount);
             switch (Type)
             {
+                case AccountType.Asset:
+                case AccountType.Bank:
                 case AccountType.Expense:
-                case AccountType.Liability:
                     return Modify(-amount);
                 default:
                     return Modify(amount);

@@ -17,7 +17,7 @@ for i in $(seq 60); do
 done
 kill -0 $pid || { cat $d/log; exit 1; }
 
-cd 004_monengine4netUnitTests/bin/Debug/net48
+cd monengine4net.UnitTests/bin/Debug/net48
 if [ "${1:-}" = gui ]; then
   mono monengine4net.UnitTests.exe
 else

@@ -33,14 +33,14 @@ namespace Accountability4net.MySQLDbProvider
         ///</summary>
         public void WirePropertyChanged()
         {
-            this.PropertyChanged += MySQLAdoDbAccount_PropertyChanged;
+            this.PropertyChanged += MySQLDbAccount_PropertyChanged;
         }
 
         /// <remarks>
         /// When ever a property chnages simply update the database, and let it sort it out.
         /// Lazy but effective.
         /// </remarks>
-        private void MySQLAdoDbAccount_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        private void MySQLDbAccount_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             // when ever a property chnages simply update the database, and let it sort it out
             // lazy but effective

@@ -65,8 +65,7 @@ namespace Accountability4net.MySQLDbProvider
                         connectionString, out server,
                         out database, out user, out password);
 
-                    sql = string.Format(
-                        "SELECT `user`, `host` FROM `mysql`.`user` WHERE `user` = @user");
+                    sql = "SELECT `user`, `host` FROM `mysql`.`user` WHERE `user` = @user";
                     using (MySqlCommand command = new MySqlCommand(sql, connection))
                     {
                         var userParameter = new MySqlParameter("@user", user);

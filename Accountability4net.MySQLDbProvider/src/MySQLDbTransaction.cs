@@ -235,8 +235,8 @@ namespace Accountability4net.MySQLDbProvider
             base.Add(action);
 
             // update action to belong to this transaction
-            const string sql1 = "UPDATE `action` SET `transaction_id` = @transaction_id WHERE `id` = @action_id";
-            using (MySqlCommand command = new MySqlCommand(sql1, provider_.Connection))
+            const string sql = "UPDATE `action` SET `transaction_id` = @transaction_id WHERE `id` = @action_id";
+            using (MySqlCommand command = new MySqlCommand(sql, provider_.Connection))
             {
                 var transactionIdParameter = new MySqlParameter("@transaction_id", ID.ToString());
                 command.Parameters.Add(transactionIdParameter);

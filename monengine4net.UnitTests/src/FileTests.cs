@@ -36,8 +36,8 @@ namespace monengine4net.UnitTests
 
 			string path2 = new Uri( typeof( FileMonengineProvider.FileMonengineProvider ).Assembly.CodeBase ).LocalPath;
 			string assemblyPath2 = Path.GetDirectoryName( path2 );
-			string d = Path.Combine( assemblyPath2, "monengine4net.xml" );
-			File.Copy( clean, d, true );
+			string dataFile = Path.Combine( assemblyPath2, "monengine4net.xml" );
+			File.Copy( clean, dataFile, true );
 		}
 
 		[TearDown]
@@ -272,7 +272,7 @@ namespace monengine4net.UnitTests
 			transaction1.Add( Provider.CreateAction( ActionType.Debit, bankAccount1, 20.95M ) );
 			transaction1.Add( Provider.CreateAction( ActionType.Credit, debitorAccount2, 20.95M ) );
 			transaction1.Commit();
-			DateTimeOffset beforeTime = transaction1.Timestamp.AddMilliseconds( 1 );
+			DateTimeOffset afterTime = transaction1.Timestamp.AddMilliseconds( 1 );
 			DateTimeOffset timestamp3 = timestamp2.AddMilliseconds( 1 );
 			ITransaction transaction2 = Provider.CreateTransaction( timestamp3 );
 			transaction2.Add( Provider.CreateAction( ActionType.Debit, bankAccount1, 20.95M ) );
@@ -284,8 +284,8 @@ namespace monengine4net.UnitTests
 			transaction3.Add( Provider.CreateAction( ActionType.Credit, creditorAccount3, 20.95M ) );
 			transaction3.Commit();
 
-			List<ITransaction> transactions = new List<ITransaction>( Provider.GetTransactions( bankAccount1, beforeTime, timestamp4 ) );
-			Assert.AreEqual( 1, transactions.Count, "after: {0}\nbefore: {1}", beforeTime, timestamp4 );
+			List<ITransaction> transactions = new List<ITransaction>( Provider.GetTransactions( bankAccount1, afterTime, timestamp4 ) );
+			Assert.AreEqual( 1, transactions.Count, "after: {0}\nbefore: {1}", afterTime, timestamp4 );
 			Assert.AreEqual( 1, transactions.FindAll( delegate( ITransaction trans ) {
 				List<IAction> list = new List<IAction>( trans );
 				List<IAction> expected = list.FindAll( delegate( IAction action ) {

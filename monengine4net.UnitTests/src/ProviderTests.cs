@@ -19,15 +19,15 @@ namespace monengine4net.UnitTests
 		[SetUp]
 		public void TestSetup()
 		{
-			string p = new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath;
-			string s = Path.GetDirectoryName(p);
-			string destName = Path.Combine(s, "clean.monengine4net.xml");
+			string testsPath = new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath;
+			string testsFolder = Path.GetDirectoryName(testsPath);
+			string sourceName = Path.Combine(testsFolder, "clean.monengine4net.xml");
 
-			string p2 = new Uri(typeof(FileMonengineProvider.FileMonengineProvider).Assembly.CodeBase).LocalPath;
-			string s2 = Path.GetDirectoryName(p2);
-			string sourceName = Path.Combine(s2, "monengine4net.xml");
+			string providerPath = new Uri(typeof(FileMonengineProvider.FileMonengineProvider).Assembly.CodeBase).LocalPath;
+			string providerFolder = Path.GetDirectoryName(providerPath);
+			string destName = Path.Combine(providerFolder, "monengine4net.xml");
 
-			File.Copy(destName, sourceName, true);
+			File.Copy(sourceName, destName, true);
 		}
 
 		[Test]
